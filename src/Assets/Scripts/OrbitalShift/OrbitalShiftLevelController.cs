@@ -1,0 +1,7 @@
+using System;
+using UnityEngine;
+
+[Obsolete("Use OrbitalShiftLevelManager.")]
+public sealed class OrbitalShiftLevelController : MonoBehaviour
+{
+}
