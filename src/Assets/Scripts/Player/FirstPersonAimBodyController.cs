@@ -128,7 +128,7 @@ public sealed class FirstPersonAimBodyController : MonoBehaviour
     {
         if (traversal != null)
         {
-            return traversal.State == MagneticTraversalController.TraversalState.Floating ||
+            return traversal.State == MagneticTraversalController.TraversalState.FreeFlight ||
                 traversal.State == MagneticTraversalController.TraversalState.GrappleAlignment;
         }
 

@@ -26,7 +26,7 @@ public class SpaceflightAttitudeController : MonoBehaviour
     [SerializeField, Min(0.1f)] private float maxStabilizationAcceleration = 3.5f;
 
     private Vector3 rotationInput;
-    private bool stabilizationHeld;
+    private bool stabilizationHeld = true;
 
     public void SetStabilizationActive(bool active)
     {

@@ -1,0 +1,11 @@
+// Stand-in for Unity's UnityEngine.Gizmos: editor-only scene drawing, which has no screen here, so the calls draw nothing.
+namespace UnityEngine
+{
+    public static class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawSphere(Vector3 center, float radius) { }
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for Unity's UnityEngine.Light: keeps its intensity; lights nothing.
+namespace UnityEngine
+{
+    public class Light : Behaviour
+    {
+        [SerializeField] float m_Intensity = 1f;
+        public float intensity { get => m_Intensity; set => m_Intensity = value; }
+    }
+}

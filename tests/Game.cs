@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using OrbitalShift.Example;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace OrbitalShift.Tests
+{
+    /// <summary>A fresh world for each test: scenes as the example builds them, an empty data folder.</summary>
+    public abstract class Game : IDisposable
+    {
+        protected readonly string DataPath = Path.Combine(Path.GetTempPath(), "orbitalshift-tests-" + Guid.NewGuid().ToString("N"));
+        protected CommandRunner Commands;
+
+        protected Game()
+        {
+            Directory.CreateDirectory(DataPath);
+        }
+
+        /// <summary>Starts (or restarts) the game on this test's data folder; no scene loaded when scene is null.</summary>
+        protected void Start(string scene = "Menu", bool boots = false)
+        {
+            UnityHost.Reset();
+            UnityHost.PersistentDataPath = DataPath;
+            UnityHost.Seed(1);
+            OrbitalShiftScenes.Boots = boots;
+            OrbitalShiftScenes.RegisterAll();
+            OrbitalShiftSaveManager.Reload();
+            if (scene != null)
+            {
+                UnityHost.LoadScene(scene);
+            }
+            Commands = new CommandRunner();
+        }
+
+        protected string Run(params string[] lines)
+        {
+            string output = string.Empty;
+            foreach (string line in lines)
+            {
+                output += Commands.Execute(line);
+            }
+            return output;
+        }
+
+        public void Dispose()
+        {
+            UnityHost.Reset();
+            try { Directory.Delete(DataPath, true); } catch (IOException) { }
+        }
+    }
+}
