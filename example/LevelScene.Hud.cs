@@ -5,18 +5,18 @@ namespace OrbitalShift.Example
 {
     public static partial class OrbitalShiftScenes
     {
-        static readonly Vector2 HudScreen = new Vector2(1920f, 1080f), HudButton = new Vector2(420f, 80f), HudLine = new Vector2(900f, 50f);
+        static readonly Vector2 HudLine = new Vector2(900f, 50f);
 
         /// <summary>HUD_Canvas (screen-space overlay): objectives and pointers, the repair minigame, result screens,
         /// pause menu with settings, controls help, corporate notifications and the grapple reticle.</summary>
         static void BuildHud(MagneticGrapple grapple)
         {
-            GameObject canvasObject = SceneKit.Ui(null, "HUD_Canvas", HudScreen / 2f, HudScreen, typeof(Canvas));
+            GameObject canvasObject = SceneKit.Ui(null, "HUD_Canvas", MenuScreen / 2f, MenuScreen, typeof(Canvas));
             canvasObject.GetComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
             Transform canvas = canvasObject.transform;
 
             // Objectives, pointers and the fallback end screen.
-            GameObject endPanel = SceneKit.Ui(canvas, "EndPanel", Vector2.zero, HudScreen, typeof(Image));
+            GameObject endPanel = SceneKit.Ui(canvas, "EndPanel", Vector2.zero, MenuScreen, typeof(Image));
             canvasObject.AddComponent<OrbitalShiftHUD>()
                 .Set("repairObjective", SceneKit.UiText(canvas, "RepairObjective", new Vector2(-480f, 480f), HudLine, ""))
                 .Set("exitObjective", SceneKit.UiText(canvas, "ExitObjective", new Vector2(-480f, 430f), HudLine, ""))
@@ -26,7 +26,7 @@ namespace OrbitalShift.Example
                 .Set("endPanel", endPanel)
                 .Set("endTitle", SceneKit.UiText(endPanel.transform, "EndTitle", new Vector2(0f, 120f), HudLine, ""))
                 .Set("endDescription", SceneKit.UiText(endPanel.transform, "EndDescription", new Vector2(0f, 40f), HudLine, ""))
-                .Set("restartButton", SceneKit.UiButton(endPanel.transform, "RestartButton", new Vector2(0f, -120f), HudButton, "ПЕРЕЗАПУСК"));
+                .Set("restartButton", SceneKit.UiButton(endPanel.transform, "RestartButton", new Vector2(0f, -120f), MenuButtonSize, "ПЕРЕЗАПУСК"));
 
             // Grapple reticle at the screen centre.
             GameObject reticle = SceneKit.Ui(canvas, "Reticle", Vector2.zero, new Vector2(64f, 64f), typeof(CanvasGroup));
@@ -44,22 +44,22 @@ namespace OrbitalShift.Example
             BuildRepairMinigame(canvasObject);
             BuildResults(canvasObject);
 
-            // Pause menu and its audio settings.
-            GameObject pause = HudPanel(canvas, "PausePanel", "ПАУЗА");
-            GameObject settings = HudPanel(canvas, "SettingsPanel", "НАСТРОЙКИ");
+            // Pause menu and its audio settings (panels and sliders as the menu scene makes them).
+            GameObject pause = MenuPanel(canvas, "PausePanel", true, "ПАУЗА");
+            GameObject settings = MenuPanel(canvas, "SettingsPanel", true, "НАСТРОЙКИ");
             settings.AddComponent<OrbitalShiftAudioSettings>()
                 .Set("musicVolumeSlider", MenuSlider(settings.transform, "MusicVolumeSlider", 80f, "МУЗЫКА"))
                 .Set("sfxVolumeSlider", MenuSlider(settings.transform, "SfxVolumeSlider", -40f, "ЗВУКИ"));
             canvasObject.AddComponent<OrbitalShiftPauseMenuController>()
                 .Set("pausePanel", pause).Set("settingsPanel", settings)
-                .Set("resumeButton", SceneKit.UiButton(pause.transform, "ResumeButton", new Vector2(0f, 150f), HudButton, "ПРОДОЛЖИТЬ"))
-                .Set("levelSelectionButton", SceneKit.UiButton(pause.transform, "LevelSelectionButton", new Vector2(0f, 50f), HudButton, "ВЫБОР УРОВНЯ"))
-                .Set("settingsButton", SceneKit.UiButton(pause.transform, "SettingsButton", new Vector2(0f, -50f), HudButton, "НАСТРОЙКИ"))
-                .Set("restartButton", SceneKit.UiButton(pause.transform, "RestartButton", new Vector2(0f, -150f), HudButton, "ПЕРЕЗАПУСК"))
-                .Set("settingsBackButton", SceneKit.UiButton(settings.transform, "SettingsBackButton", new Vector2(0f, -200f), HudButton, "НАЗАД"));
+                .Set("resumeButton", SceneKit.UiButton(pause.transform, "ResumeButton", new Vector2(0f, 150f), MenuButtonSize, "ПРОДОЛЖИТЬ"))
+                .Set("levelSelectionButton", SceneKit.UiButton(pause.transform, "LevelSelectionButton", new Vector2(0f, 50f), MenuButtonSize, "ВЫБОР УРОВНЯ"))
+                .Set("settingsButton", SceneKit.UiButton(pause.transform, "SettingsButton", new Vector2(0f, -50f), MenuButtonSize, "НАСТРОЙКИ"))
+                .Set("restartButton", SceneKit.UiButton(pause.transform, "RestartButton", new Vector2(0f, -150f), MenuButtonSize, "ПЕРЕЗАПУСК"))
+                .Set("settingsBackButton", SceneKit.UiButton(settings.transform, "SettingsBackButton", new Vector2(0f, -200f), MenuButtonSize, "НАЗАД"));
 
             // Tab controls help.
-            GameObject help = HudPanel(canvas, "HelpPanel", "УПРАВЛЕНИЕ");
+            GameObject help = MenuPanel(canvas, "HelpPanel", true, "УПРАВЛЕНИЕ");
             SceneKit.UiText(help.transform, "ControlsText", Vector2.zero, new Vector2(1200f, 500f),
                 "Мышь: обзор   ЛКМ: выстрел крюком / подтянуться   ПКМ: отпустить трос   G: вернуть крюк\n" +
                 "W/S, A/D, Q/E: наклон, разворот, крен   WASD на поверхности: ходьба   Пробел: оттолкнуться\n" +
@@ -79,13 +79,6 @@ namespace OrbitalShift.Example
             SceneKit.Ui(pointer.transform, "Arrow", Vector2.zero, new Vector2(32f, 32f), typeof(Image));
             distance = SceneKit.UiText(pointer.transform, name.Replace("Pointer", "Distance"), new Vector2(0f, -40f), new Vector2(160f, 36f), "");
             return (RectTransform)pointer.transform;
-        }
-
-        static GameObject HudPanel(Transform parent, string name, string title)
-        {
-            GameObject panel = SceneKit.Ui(parent, name, Vector2.zero, HudScreen, typeof(Image));
-            SceneKit.UiText(panel.transform, "Title", new Vector2(0f, 380f), new Vector2(1200f, 120f), title);
-            return panel;
         }
 
         /// <summary>The cable minigame: four subsystem handles on the left (each showing its symbol), four target sockets
@@ -116,7 +109,7 @@ namespace OrbitalShift.Example
             var minigame = canvasObject.AddComponent<RepairMinigameManager>()
                 .Set("panel", panel).Set("wireLayer", wireLayer)
                 .Set("statusLabel", SceneKit.UiText(panel.transform, "StatusLabel", new Vector2(0f, 320f), HudLine, ""))
-                .Set("cancelButton", SceneKit.UiButton(panel.transform, "CancelButton", new Vector2(0f, -320f), HudButton, "ОТМЕНА"))
+                .Set("cancelButton", SceneKit.UiButton(panel.transform, "CancelButton", new Vector2(0f, -320f), MenuButtonSize, "ОТМЕНА"))
                 .Set("startSymbols", starts).Set("targetSymbols", targets).Set("targetBackgrounds", backgrounds)
                 .Set("wireLines", lines).Set("dragHandles", handles);
             for (int i = 0; i < 4; i++)
@@ -143,7 +136,7 @@ namespace OrbitalShift.Example
 
         static GameObject ResultPanel(Transform canvas, string name, string title, string description)
         {
-            GameObject panel = SceneKit.Ui(canvas, name, Vector2.zero, HudScreen, typeof(Image));
+            GameObject panel = SceneKit.Ui(canvas, name, Vector2.zero, MenuScreen, typeof(Image));
             GameObject card = SceneKit.Ui(panel.transform, "ResultCard", Vector2.zero, new Vector2(1000f, 560f), typeof(Image));
             SceneKit.UiText(card.transform, "ResultTitle", new Vector2(0f, 180f), HudLine, title);
             SceneKit.UiText(card.transform, "ResultDescription", new Vector2(0f, 60f), HudLine, description);
@@ -151,6 +144,6 @@ namespace OrbitalShift.Example
         }
 
         static Button ResultButton(GameObject panel, string name, float x, string label) =>
-            SceneKit.UiButton(panel.transform.Find("ResultCard"), name, new Vector2(x, -200f), HudButton, label);
+            SceneKit.UiButton(panel.transform.Find("ResultCard"), name, new Vector2(x, -200f), MenuButtonSize, label);
     }
 }

@@ -44,7 +44,7 @@ namespace OrbitalShift.Example
                 new Material("MagneticNeutral"), new Material("MagneticBoots"), new Material("MagneticGrappleOnly"));
 
             for (int k = 1; k <= number; k++)
-                Station(k, new Vector3(1.5f, 0.6f, (k - 1) * Hop));
+                Station(k, new Vector3(1.3f, 0.6f, (k - 1) * Hop - 0.5f));
 
             BuildHud(BuildPlayer(new Vector3(0f, 1.05f, 0f)));
         }

@@ -9,7 +9,6 @@ namespace UnityEngine
         int count;
 
         public bool isPlaying => playing;
-        public bool isEmitting => playing;
         // Particles made since the last Clear (they live until cleared here).
         public int particleCount => count;
 

@@ -48,11 +48,5 @@ namespace UnityEngine
         public Vector3 GetPosition(int index) => m_Positions[index];
         public void SetPositions(Vector3[] positions) =>
             System.Array.Copy(positions, m_Positions, Mathf.Min(positions.Length, m_Positions.Length));
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Mathf.Min(positions.Length, m_Positions.Length);
-            System.Array.Copy(m_Positions, positions, n);
-            return n;
-        }
     }
 }
