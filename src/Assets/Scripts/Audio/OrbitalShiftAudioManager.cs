@@ -199,8 +199,8 @@ public sealed class OrbitalShiftAudioManager : MonoBehaviour
     void ApplyDefaultSettingsMigration()
     {
         // Saved settings older than the current version are reset once.
-//        if (PlayerPrefs.GetInt(SettingsVersionKey, 0) >= CurrentSettingsVersion)
-//            return;
+        if (PlayerPrefs.GetInt(SettingsVersionKey, 0) >= CurrentSettingsVersion)
+            return;
 
         PlayerPrefs.SetFloat(MusicVolumeKey, 0.3f);
         PlayerPrefs.SetFloat(SfxVolumeKey, 0.3f);
