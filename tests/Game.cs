@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using OrbitalShift.Example;
 using UnityEngine;
 using Xunit;
@@ -23,16 +24,37 @@ namespace OrbitalShift.Tests
         protected void Start(string scene = "Menu", bool boots = false)
         {
             UnityHost.Reset();
+            ForgetStaticState();
             UnityHost.PersistentDataPath = DataPath;
             UnityHost.Seed(1);
             OrbitalShiftScenes.Boots = boots;
             OrbitalShiftScenes.RegisterAll();
-            OrbitalShiftSaveManager.Reload();
             if (scene != null)
             {
                 UnityHost.LoadScene(scene);
             }
             Commands = new CommandRunner();
+        }
+
+        // A new process starts the scripts' static fields afresh (singletons, the save cache, the last layout drawn).
+        private static void ForgetStaticState()
+        {
+            foreach (Type type in typeof(OrbitalShiftSaveManager).Assembly.GetTypes())
+            {
+                bool reset = false;
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (!field.IsLiteral && !field.IsInitOnly)
+                    {
+                        field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+                        reset = true;
+                    }
+                }
+                if (reset)
+                {
+                    type.TypeInitializer?.Invoke(null, null);
+                }
+            }
         }
 
         protected string Run(params string[] lines)

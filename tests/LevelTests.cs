@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -40,10 +39,13 @@ namespace OrbitalShift.Tests
             Assert.Contains("RepairObjective: РЕМОНТНЫЕ СТАНЦИИ   0 / 2\nExitObjective: ДОБЕРИТЕСЬ ДО ВЫХОДА   (СНАЧАЛА РЕМОНТ)\n", screen);
             Assert.Contains("InteractionPrompt: [R]  НАЧАТЬ РЕМОНТ\n", screen);
 
-            MoveTo(StationAt(2) + new Vector3(0f, 7f, 0f));
-            screen = Run("wait 0.1", "show");
-            Assert.Contains("RepairDistance: 7 m\n", screen);
-            Assert.DoesNotContain("InteractionPrompt", screen);
+            for (int k = 1; k <= 2; k++)
+            {
+                MoveTo(StationAt(k) + new Vector3(0f, 7f, 0f));
+                screen = Run("wait 0.1", "show");
+                Assert.Contains("RepairDistance: 7 m\n", screen);
+                Assert.DoesNotContain("InteractionPrompt", screen);
+            }
             MoveTo(Manager.ExitPosition + new Vector3(0f, 12f, 0f));
             Assert.Contains("ExitDistance: 12 m\n", Run("wait 0.1", "show"));
 
@@ -150,7 +152,6 @@ namespace OrbitalShift.Tests
             Assert.Contains("ResultTitle: МИССИЯ ПРОВАЛЕНА\nResultDescription: НЕТ ДОСТУПНЫХ МАГНИТНЫХ ПОВЕРХНОСТЕЙ\n", screen);
             Assert.Matches(@"CorporateRemark: \S", screen);
             Assert.Contains("sounds: Defeat\n", screen);
-            Assert.DoesNotContain("NotificationText", screen);
 
             screen = Run("click DefeatLevelSelectionButton", "show");
             Assert.StartsWith("scene Menu | time scale 1", screen);
@@ -161,12 +162,16 @@ namespace OrbitalShift.Tests
         public void FailLevelShowsItsReasonOnceWithARemarkAndRestartStartsOver()
         {
             Play("Level_02");
+            UnityHost.Seed(1); // the first roll is within the notification chance
+            OrbitalShiftCorporateFeedback.NotifyGrappleMiss();
+            Assert.Contains("NotificationText: ", Run("show"));
             Manager.FailLevel("SUIT ENERGY DEPLETED");
             Manager.FailLevel("HULL BREACH");
             string screen = Run("show");
             Assert.Contains("ResultTitle: МИССИЯ ПРОВАЛЕНА\nResultDescription: ЭНЕРГИЯ КОСТЮМА ИСЧЕРПАНА\nCorporateRemark: ", screen);
             Assert.Matches(@"CorporateRemark: \S", screen);
             Assert.Contains("DefeatRestartButton/Label: ПЕРЕЗАПУСК\n", screen);
+            Assert.DoesNotContain("NotificationText", screen);
 
             screen = Run("click DefeatRestartButton", "wait 0.1", "show");
             Assert.StartsWith("scene Level_02 | time scale 1 | cursor Locked hidden\n", screen);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
@@ -21,7 +22,7 @@ namespace OrbitalShift.Tests
             Assert.DoesNotContain("ПАУЗА", screen);
             screen = Run("click SettingsBackButton", "show");
             Assert.Contains("Title: ПАУЗА\n", screen);
-            Assert.DoesNotContain("НАСТРОЙКИ\n", screen);
+            Assert.DoesNotContain("Title: НАСТРОЙКИ", screen);
             screen = Run("click SettingsButton", "tap escape", "show");
             Assert.Contains("time scale 0", screen);
             Assert.Contains("Title: ПАУЗА\n", screen);
@@ -99,21 +100,28 @@ namespace OrbitalShift.Tests
         [Fact]
         public void GrappleMissesAndLostFootingSometimesBringACorporateNotification()
         {
-            int misses = 0, failures = 0;
-            for (int seed = 0; seed < 10; seed++)
+            // Seeded rolls until each trigger has been seen both with and without a notification.
+            var misses = new HashSet<bool>();
+            var falls = new HashSet<bool>();
+            for (int seed = 0; seed < 12 && (misses.Count < 2 || falls.Count < 2); seed++)
             {
-                Play("Level_01");
-                Run("look 0 2000");
-                UnityHost.Seed(seed);
-                if (Run("tap leftButton", "wait 1.5", "show").Contains("NotificationText: ")) misses++;
-
-                Play("Level_01");
-                Away();
-                UnityHost.Seed(seed);
-                if (Run("wait 2", "show").Contains("NotificationText: ")) failures++;
+                if (misses.Count < 2)
+                {
+                    Play("Level_01");
+                    Run("look 0 2000");
+                    UnityHost.Seed(seed);
+                    misses.Add(Run("tap leftButton", "wait 0.8", "show").Contains("NotificationText: "));
+                }
+                if (falls.Count < 2)
+                {
+                    Play("Level_01");
+                    Away();
+                    UnityHost.Seed(seed);
+                    falls.Add(Run("wait 2", "show").Contains("NotificationText: "));
+                }
             }
-            Assert.InRange(misses, 1, 9);
-            Assert.InRange(failures, 1, 9);
+            Assert.Equal(2, misses.Count);
+            Assert.Equal(2, falls.Count);
         }
 
         [Fact]

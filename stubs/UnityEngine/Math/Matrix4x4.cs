@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.Matrix4x4 (the game is built against this, not against Unity).
-// Column-vector convention as in Unity: m[row, column], translation in m03/m13/m23.
+// Column-vector convention as in Unity: mRC is row R, column C; translation in m03/m13/m23.
 using System;
 using System.Globalization;
 using N = System.Numerics.Matrix4x4;
@@ -12,34 +12,6 @@ namespace UnityEngine
 
         public static Matrix4x4 zero => default;
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
-        // index = row + column * 4
-        public float this[int index]
-        {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return m00; case 1: return m10; case 2: return m20; case 3: return m30;
-                    case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31;
-                    case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32;
-                    case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
-                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
-                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
-                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
-                }
-            }
-        }
-        public float this[int row, int column] { get => this[row + column * 4]; set => this[row + column * 4] = value; }
 
         // Same element layout in System.Numerics (Mrc = m(r-1)(c-1)); product and inverse do not depend on the convention.
         N ToN() => new N(m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33);
@@ -57,19 +29,6 @@ namespace UnityEngine
         public static Matrix4x4 Inverse(Matrix4x4 m) => N.Invert(m.ToN(), out N r) ? FromN(r) : zero;
         public Matrix4x4 transpose => Transpose(this);
         public static Matrix4x4 Transpose(Matrix4x4 m) => FromN(N.Transpose(m.ToN()));
-        public float determinant => ToN().GetDeterminant();
-        public bool isIdentity => this == identity;
-
-        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-        public Quaternion rotation
-        {
-            get
-            {
-                Vector3 f = new Vector3(m02, m12, m22), u = new Vector3(m01, m11, m21);
-                return Quaternion.LookRotation(f, u);
-            }
-        }
-        public Vector3 lossyScale => new Vector3(new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
 
         public Vector3 MultiplyPoint(Vector3 p)
         {
@@ -83,9 +42,6 @@ namespace UnityEngine
         public Vector3 MultiplyVector(Vector3 v) => new Vector3(
             m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
 
-        public static Matrix4x4 Translate(Vector3 v) { Matrix4x4 m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
-        public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f };
-        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
             float x = q.x, y = q.y, z = q.z, w = q.w;
@@ -97,18 +53,12 @@ namespace UnityEngine
                 m33 = 1f
             };
         }
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
 
         public bool Equals(Matrix4x4 o) => ToN().Equals(o.ToN());
         public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);
         public override int GetHashCode() => ToN().GetHashCode();
-        public override string ToString()
-        {
-            var c = CultureInfo.InvariantCulture;
-            var sb = new System.Text.StringBuilder();
-            for (int r = 0; r < 4; r++)
-                sb.Append(string.Format(c, "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n", this[r, 0], this[r, 1], this[r, 2], this[r, 3]));
-            return sb.ToString();
-        }
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture,
+            "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n{4:F5}\t{5:F5}\t{6:F5}\t{7:F5}\n{8:F5}\t{9:F5}\t{10:F5}\t{11:F5}\n{12:F5}\t{13:F5}\t{14:F5}\t{15:F5}\n",
+            m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33);
     }
 }

@@ -6,7 +6,6 @@ namespace UnityEngine
         static System.Random rng = new System.Random();
 
         internal static void SetSeed(int seed) { rng = new System.Random(seed); }
-        public static void InitState(int seed) => SetSeed(seed);
 
         // 0..1, both ends included.
         public static float value => rng.Next(0, 0x1000001) / 16777216f;
@@ -21,9 +20,5 @@ namespace UnityEngine
             if (maxExclusive > minInclusive) return (int)(minInclusive + (long)(rng.NextDouble() * ((long)maxExclusive - minInclusive)));
             return (int)(minInclusive - (long)(rng.NextDouble() * ((long)minInclusive - maxExclusive)));
         }
-
-        public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
-        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
-        public static Vector3 onUnitSphere { get { Vector3 v; do v = insideUnitSphere; while (v.sqrMagnitude < 1e-6f); return v.normalized; } }
     }
 }
