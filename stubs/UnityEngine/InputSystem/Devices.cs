@@ -7,12 +7,11 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl
     {
         bool m_Pressed;
-        int m_PressFrame = -1, m_ReleaseFrame = -1;
+        int m_PressFrame = -1;
         public bool isPressed => m_Pressed;
         public bool wasPressedThisFrame => Time.frameCount == m_PressFrame;
-        public bool wasReleasedThisFrame => Time.frameCount == m_ReleaseFrame;
         internal void Press() { if (!m_Pressed) { m_Pressed = true; m_PressFrame = Time.frameCount + 1; } }
-        internal void Release() { if (m_Pressed) { m_Pressed = false; m_ReleaseFrame = Time.frameCount + 1; } }
+        internal void Release() => m_Pressed = false;
     }
 
     public class KeyControl : ButtonControl { }

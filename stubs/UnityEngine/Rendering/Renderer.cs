@@ -44,7 +44,6 @@ namespace UnityEngine
             get => m_Positions.Length;
             set => System.Array.Resize(ref m_Positions, Mathf.Max(0, value));
         }
-        public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public Vector3 GetPosition(int index) => m_Positions[index];
         public void SetPositions(Vector3[] positions) =>
             System.Array.Copy(positions, m_Positions, Mathf.Min(positions.Length, m_Positions.Length));
