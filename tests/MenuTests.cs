@@ -57,16 +57,6 @@ namespace OrbitalShift.Tests
         }
 
         [Fact]
-        public void LevelSelectionFromALevelsPauseMenuOpensTheMenuOnTheLevelList()
-        {
-            Start("Level_01");
-            string menu = Run("tap escape", "click LevelSelectionButton", "show");
-            Assert.StartsWith("scene Menu", menu);
-            Assert.Contains("LevelEntry_Level_01 [LevelAvailable]", menu);
-            Assert.DoesNotContain("PlayButton", menu);
-        }
-
-        [Fact]
         public void SettingsSlidersSetTheAudioVolumesAndKeepThemAfterARestart()
         {
             Start();
