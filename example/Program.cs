@@ -53,6 +53,7 @@ namespace OrbitalShift.Example
                 Console.Write(commands.Execute(line));
             }
 
+            PlayerPrefs.Save();
             return 0;
         }
     }

@@ -65,6 +65,8 @@ namespace OrbitalShift.Tests
             Assert.Contains("boots docked", Run("show"));
             Assert.True(Cat.GetBool("IsAttached"));
             Assert.True(Cat.GetBool("Attach"));
+            Run("tap space");
+            Assert.True(Cat.GetBool("PushOff"), "PushOff when the boots undock");
         }
     }
 }

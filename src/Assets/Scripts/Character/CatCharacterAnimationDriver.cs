@@ -7,7 +7,7 @@ using UnityEngine.InputSystem;
 /// This component never owns movement or magnetic physics. Every gameplay script still
 /// owns those decisions; the model's state machine only reflects the resulting pose.
 /// </summary>
-[DefaultExecutionOrder(-41)]
+[DefaultExecutionOrder(-51)]
 [DisallowMultipleComponent]
 public sealed class CatCharacterAnimationDriver : MonoBehaviour
 {
