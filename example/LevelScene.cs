@@ -22,7 +22,9 @@ namespace OrbitalShift.Example
             BuildAudioManager();
             new GameObject("EventSystem", typeof(EventSystem), typeof(InputSystemUIInputModule));
             new GameObject("OrbitalShiftLevelManager", typeof(OrbitalShiftLevelManager));
-            new GameObject("Directional Light", typeof(Light)).transform.rotation = Quaternion.Euler(50f, -30f, 0f);
+            Light sun = new GameObject("Directional Light", typeof(Light)).GetComponent<Light>();
+            sun.type = LightType.Directional;
+            sun.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
 
             var topOnly = new[] { Face(Vector3.up, true, true) };
             Platform("StartPlatform_TopOnly", new Vector3(0f, -0.5f, 0f), new Vector3(4f, 1f, 4f), topOnly);

@@ -134,11 +134,20 @@ namespace OrbitalShift.Tests
         public void TheHookFliesToAReachableFaceHoldsAndReelsThePlayerInAlongTheDrawnRope()
         {
             StartLevel();
+            // A reticle made while no grapple is about follows the one it is handed later.
+            GameObject player = Player.gameObject;
+            player.SetActive(false);
+            Image spareDot = new GameObject("SpareDot", typeof(Image)).GetComponent<Image>();
+            var spare = new GameObject("SpareReticle").AddComponent<GrappleReticleUI>().Set("reticleGraphics", new Graphic[] { spareDot });
+            player.SetActive(true);
+            spare.SetGrapple(Grapple);
+
             Drift(new Vector3(-3f, 0.5f, 4.5f), Quaternion.Euler(0f, -90f, 0f), Vector3.zero);
             Run("wait 0.2");
             Assert.Contains("DistanceLabel: 3.5 m", Run("show"));
             Assert.True(GameObject.Find("ReachabilityIndicator").GetComponent<Image>().enabled);
             Assert.True(ReticleColour.r > 0.9f && ReticleColour.g < 0.6f && ReticleColour.b < 0.3f, "valid target colour " + ReticleColour);
+            Assert.Equal(ReticleColour, spareDot.color);
 
             Run("tap leftButton");
             Assert.Contains("grapple in flight", Run("show"));

@@ -48,6 +48,10 @@ namespace OrbitalShift.Tests
             }
             MoveTo(Manager.ExitPosition + new Vector3(0f, 12f, 0f));
             Assert.Contains("ExitDistance: 12 m\n", Run("wait 0.1", "show"));
+            // The exit behind the camera and to its left: the pointer stands at the left edge.
+            MoveTo(Manager.ExitPosition + new Vector3(4f, 0f, 8f));
+            Run("wait 0.1");
+            Assert.True(((RectTransform)GameObject.Find("ExitPointer").transform).anchoredPosition.x < -400f, "exit pointer on the left");
 
             Repair(1);
             MoveTo(StationAt(1) + new Vector3(0f, 7f, 0f));

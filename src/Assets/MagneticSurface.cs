@@ -42,8 +42,8 @@ public sealed class MagneticSurface : MonoBehaviour
             return null;
         }
 
-        return targetCollider.GetComponent<MagneticSurface>()
-            ?? targetCollider.GetComponentInParent<MagneticSurface>();
+        var surface = targetCollider.GetComponent<MagneticSurface>();
+        return surface != null ? surface : targetCollider.GetComponentInParent<MagneticSurface>();
     }
 
     public static bool SupportsMagneticBootsAt(Collider targetCollider, Vector3 worldNormal)

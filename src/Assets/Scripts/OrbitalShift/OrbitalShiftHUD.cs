@@ -193,10 +193,6 @@ public sealed class OrbitalShiftHUD : MonoBehaviour
         {
             Vector3 localDirection = viewCamera.transform.InverseTransformPoint(worldTarget);
             screenDirection = new Vector2(localDirection.x, localDirection.y);
-            if (!inFront)
-            {
-                screenDirection = -screenDirection;
-            }
             if (screenDirection.sqrMagnitude < 0.0001f)
             {
                 screenDirection = inFront ? Vector2.up : Vector2.down;

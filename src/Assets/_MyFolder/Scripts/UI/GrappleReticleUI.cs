@@ -125,5 +125,6 @@ public sealed class GrappleReticleUI : MonoBehaviour
     public void SetGrapple(MagneticGrapple value)
     {
         grapple = value;
+        if (grapple != null) enabled = true;
     }
 }
