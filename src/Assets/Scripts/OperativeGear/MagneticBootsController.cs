@@ -813,11 +813,11 @@ public class MagneticBootsController : MonoBehaviour
             signedHeight <= -minimumStepHeight &&
             signedHeight >= -maxStepDownHeight - surfaceClearance;
 
-        bool sameSurfaceMove =
+        bool adjacentCoplanarMove =
             !sameSurface &&
             Mathf.Abs(signedHeight) < minimumStepHeight;
 
-        if (!upStep && !downStep && !sameSurfaceMove)
+        if (!upStep && !downStep && !adjacentCoplanarMove)
             return false;
 
         bestHit = hit;
@@ -1078,11 +1078,11 @@ public class MagneticBootsController : MonoBehaviour
         transitionArcHeightCurrent = arcHeight;
 
         transitionElapsed = 0f;
-        float transitionVariableDistance =
+        float transitionDistance =
             Vector3.Distance(startPosition, targetPosition);
 
         transitionDurationCurrent = Mathf.Clamp(
-            transitionVariableDistance /
+            transitionDistance /
             Mathf.Max(walkSpeed, 0.1f),
             surfaceTransitionDuration,
             1.1f);

@@ -204,10 +204,10 @@ public sealed class RepairMinigameManager : MonoBehaviour
             randomLayout = (randomLayout + Random.Range(1, LayoutVariants.Length)) % LayoutVariants.Length;
         lastLayoutIndex = randomLayout;
 
-        int[] targetForSource = LayoutVariants[randomLayout];
+        int[] sourceForTarget = LayoutVariants[randomLayout];
         for (int targetIndex = 0; targetIndex < WireCount; targetIndex++)
         {
-            int sourceIndex = targetForSource[targetIndex];
+            int sourceIndex = sourceForTarget[targetIndex];
             sourceByTarget[targetIndex] = sourceIndex;
 
             if (targetSymbols[targetIndex] != null && startSymbols[sourceIndex] != null)

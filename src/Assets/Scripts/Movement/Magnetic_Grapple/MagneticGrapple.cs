@@ -289,8 +289,8 @@ public class MagneticGrapple : MonoBehaviour
             return false;
 
         bool colliderIsGrappleVolume = (grappleMask.value & (1 << hit.collider.gameObject.layer)) != 0;
-        bool explicitSurfaceTokenMatchesMask = (grappleMask.value & (1 << surface.gameObject.layer)) != 0;
-        if (!colliderIsGrappleVolume && !explicitSurfaceTokenMatchesMask)
+        bool surfaceLayerMatchesMask = (grappleMask.value & (1 << surface.gameObject.layer)) != 0;
+        if (!colliderIsGrappleVolume && !surfaceLayerMatchesMask)
             return false;
 
         Vector3 grappleOrigin = GetHookOriginPosition();
