@@ -331,16 +331,11 @@ public sealed class MagneticSurfaceSensor : MonoBehaviour
 
                 nearest = hit.distance;
 
-                Vector3 capsuleCenter =
-                    capsuleGeometry.GetCenter(
-                        transform.position,
-                        transform.rotation);
-
                 Vector3 projectedCenter =
-                    capsuleCenter -
+                    center -
                     hit.normal *
                     Vector3.Dot(
-                        capsuleCenter - hit.point,
+                        center - hit.point,
                         hit.normal);
 
                 Vector3 closestSurfacePoint =

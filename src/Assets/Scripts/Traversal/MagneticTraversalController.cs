@@ -357,8 +357,6 @@ public sealed class MagneticTraversalController : MonoBehaviour
 
         if (restoreAttitudeController)
             attitudeController.enabled = true;
-
-        movementMotor.SetInputEnabled(false);
     }
 
     private void ResolveReferences()
