@@ -71,7 +71,7 @@ public sealed class MagneticSurfaceFaceVisuals : MonoBehaviour
             return;
         }
 
-        if (meshFilter.sharedMesh.subMeshCount != 6)
+        if (meshFilter.sharedMesh.subMeshCount != LocalFaceNormals.Length)
         {
             Debug.LogWarning(
                 "MagneticSurfaceFaceVisuals on '" + name + "' requires a six-submesh cube mesh. " +
@@ -80,7 +80,7 @@ public sealed class MagneticSurfaceFaceVisuals : MonoBehaviour
             return;
         }
 
-        var materials = new Material[6];
+        var materials = new Material[LocalFaceNormals.Length];
 
         for (var i = 0; i < LocalFaceNormals.Length; i++)
         {
