@@ -52,7 +52,7 @@ public sealed class RepairInteractionController : MonoBehaviour
     }
     private RepairStation FindNearestStation()
     {
-        RepairStation[] stations = UnityEngine.Object.FindObjectsByType<RepairStation>(UnityEngine.FindObjectsSortMode.None);
+        RepairStation[] stations = UnityEngine.Object.FindObjectsByType<RepairStation>(FindObjectsSortMode.None);
         RepairStation best = null;
         float bestDistance = interactionRange;
         foreach (RepairStation station in stations)
