@@ -168,6 +168,19 @@ namespace OrbitalShift.Tests
             Assert.True(Player.Velocity.x < -0.1f, "pulled toward the anchor: " + Player.Velocity);
             Assert.Contains("DistanceLabel: 2.0 m", Run("show"));
             Assert.True(ReticleColour.b > 0.9f && ReticleColour.r < 0.3f, "attached colour " + ReticleColour);
+
+            // A wall moved across the reeling rope leaves the rope on its line, not pulled toward the world origin.
+            Vector3 start = rope.GetPosition(0), line = rope.GetPosition(rope.positionCount - 1) - start;
+            GameObject.Find("MagneticWall_1").transform.position = start + line * 0.5f;
+            Run("wait 0.02");
+            for (int i = 0; i < rope.positionCount; i++)
+                Assert.True(Vector3.ProjectOnPlane(rope.GetPosition(i) - start, line).magnitude < 0.5f, "rope point " + rope.GetPosition(i));
+
+            // Fired from beside a wall, the hook starts inside it and holds nothing, least of all the world origin.
+            StartLevel();
+            Drift(new Vector3(-1.2f, 1.5f, 0f), Quaternion.Euler(0f, -90f, 0f), Vector3.zero);
+            Run("wait 0.1", "tap leftButton", "wait 0.3");
+            Assert.False(Grapple.IsAttached, "held at " + Grapple.AnchorPoint);
         }
 
         [Fact]

@@ -169,7 +169,7 @@ public sealed class MagneticHookProjectile : MonoBehaviour
         {
             RaycastHit candidateHit = hitBuffer[index];
             Collider candidate = candidateHit.collider;
-            if (candidate == null || IsOwnedCollider(candidate) || candidateHit.distance >= nearestDistance)
+            if (candidate == null || IsOwnedCollider(candidate) || candidateHit.distance <= 0f || candidateHit.distance >= nearestDistance)
                 continue;
 
             nearestDistance = candidateHit.distance;

@@ -147,7 +147,7 @@ public sealed class MagneticCableSimulation
             for (int i = 0; i < hitCount; i++)
             {
                 RaycastHit candidate = hitBuffer[i];
-                if (candidate.collider == null || IsOwnerCollider(candidate.collider))
+                if (candidate.collider == null || IsOwnerCollider(candidate.collider) || candidate.distance <= 0f)
                     continue;
                 if (candidate.distance < closestDistance)
                 {
