@@ -224,6 +224,7 @@ public sealed class MagneticSurfaceSensor : MonoBehaviour
 
         candidate = default;
         hasWallCandidate = false;
+        wallCandidate = default;
 
         if (capsuleGeometry == null ||
             movementDirection.sqrMagnitude < 0.0001f)
@@ -565,8 +566,8 @@ public sealed class MagneticSurfaceSensor : MonoBehaviour
 
         Debug.Log(
             $"[MagneticSurfaceSensor] " +
-            $"Support: {currentSupport.Surface?.name ?? "None"}; " +
-            $"Wall candidate: {wallCandidate.Surface?.name ?? "None"}; " +
+            $"Support: {(currentSupport.Surface != null ? currentSupport.Surface.name : "None")}; " +
+            $"Wall candidate: {(wallCandidate.Surface != null ? wallCandidate.Surface.name : "None")}; " +
             $"Safe distance: {safeMoveDistance:F2} m; " +
             $"Edge: {atUnsupportedEdge}",
             this);
