@@ -85,7 +85,7 @@ public sealed class SurfaceMovementMotor : MonoBehaviour
             forward = Vector3.ProjectOnPlane(transform.forward, normal);
 
         if (forward.sqrMagnitude < 0.001f)
-            forward = Vector3.Cross(normal, transform.right);
+            forward = Vector3.Cross(transform.right, normal);
 
         forward.Normalize();
 
