@@ -52,6 +52,11 @@ namespace OrbitalShift.Tests
         public void BootsDockOnTheHookedTopWalkToTheEdgeAndSpaceReleases()
         {
             DockWalkToTheEdgeAndPushOff(true, "boots docked", "boots undocked");
+
+            // With change logging on, the contact detector reports the support it loses at a push-off.
+            HookTheStartPlatform(true);
+            Object.FindFirstObjectByType<SurfaceContactDetector>().Set("logSurfaceChanges", true);
+            Assert.Contains("[SurfaceContactDetector] Current: None;", Run("look 0 3000", "tap space", "wait 1"));
         }
 
         [Theory]

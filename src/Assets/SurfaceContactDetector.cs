@@ -683,6 +683,7 @@ public sealed class SurfaceContactDetector : MonoBehaviour
         currentNormal = transform.up;
         ArrayClear(edgeProbeResults);
         ArrayClear(edgeProbeHits);
+        ReportSurfaceChanges();
     }
 
     private void ReportSurfaceChanges()
