@@ -158,6 +158,9 @@ namespace OrbitalShift.Tests
             Assert.True(emitted > 0);
             Run("wait 1");
             Assert.True(sparks.particleCount > emitted);
+            sparks.gameObject.SetActive(false);
+            sparks.gameObject.SetActive(true);
+            Assert.True(sparks.isPlaying && light.enabled, "broken again after a switch off and on");
 
             GameObject.Find("Repair_Station_1").GetComponent<RepairStation>().TryRepair();
             int othersEmitted = others.particleCount;

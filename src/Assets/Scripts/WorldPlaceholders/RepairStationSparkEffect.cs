@@ -81,6 +81,13 @@ public sealed class RepairStationSparkEffect : MonoBehaviour
         }
     }
 
+    private void OnEnable()
+    {
+        if (!isBroken) return;
+        if (sparks != null && !sparks.isPlaying) sparks.Play(true);
+        if (flickerLight != null) flickerLight.enabled = true;
+    }
+
     private void OnDisable()
     {
         if (sparks != null) sparks.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
