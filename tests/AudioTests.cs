@@ -22,8 +22,8 @@ namespace OrbitalShift.Tests
             Assert.False(Source(manager, "MenuMusicSource").isPlaying);
             AudioSource background = Source(manager, "BackgroundMusicSource"), level = Source(manager, "LevelMusicSource");
             Assert.True(background.isPlaying && background.loop && level.isPlaying && level.loop);
-            Assert.Equal(0.3f * 0.35f, background.volume, 3);
-            Assert.Equal(0.3f * 0.65f, level.volume, 3);
+            Assert.Equal(0.1f * 0.35f, background.volume, 3);
+            Assert.Equal(0.1f * 0.65f, level.volume, 3);
             Assert.False(manager.GetComponent<AudioListener>().enabled);
         }
 
@@ -49,8 +49,8 @@ namespace OrbitalShift.Tests
             PlayerPrefs.Save();
 
             Start();
-            Assert.Equal(0.3f, OrbitalShiftAudioManager.MusicVolume, 3);
-            Assert.Equal(0.3f, OrbitalShiftAudioManager.SfxVolume, 3);
+            Assert.Equal(0.1f, OrbitalShiftAudioManager.MusicVolume, 3);
+            Assert.Equal(0.1f, OrbitalShiftAudioManager.SfxVolume, 3);
         }
     }
 }

@@ -202,8 +202,8 @@ public sealed class OrbitalShiftAudioManager : MonoBehaviour
         if (PlayerPrefs.GetInt(SettingsVersionKey, 0) >= CurrentSettingsVersion)
             return;
 
-        PlayerPrefs.SetFloat(MusicVolumeKey, 0.3f);
-        PlayerPrefs.SetFloat(SfxVolumeKey, 0.3f);
+        PlayerPrefs.SetFloat(MusicVolumeKey, defaultMusicVolume);
+        PlayerPrefs.SetFloat(SfxVolumeKey, defaultSfxVolume);
         PlayerPrefs.SetInt(SettingsVersionKey, CurrentSettingsVersion);
         PlayerPrefs.Save();
     }
