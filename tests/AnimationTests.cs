@@ -45,8 +45,11 @@ namespace OrbitalShift.Tests
             Run("tap f");
             Assert.True(Cat.GetBool("Interact"));
 
-            Object.FindFirstObjectByType<CatCharacterAnimationDriver>().enabled = false;
+            var driver = Object.FindFirstObjectByType<CatCharacterAnimationDriver>();
+            driver.enabled = false;
             Assert.Equal(new[] { true, true, true, true }, Shown("Body", "Helmet", "Visor", "Neck_Seal"));
+            driver.enabled = true;
+            Assert.Equal(new[] { true, false, false, false }, Shown("Body", "Helmet", "Visor", "Neck_Seal"));
         }
 
         [Fact]

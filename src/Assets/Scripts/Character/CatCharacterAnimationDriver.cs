@@ -146,6 +146,12 @@ public sealed class CatCharacterAnimationDriver : MonoBehaviour
         }
     }
 
+    void OnEnable()
+    {
+        if (hiddenRenderers != null)
+            HideFirstPersonOccluders();
+    }
+
     void OnDisable()
     {
         if (hiddenRenderers == null || originalRendererStates == null)
